@@ -30,7 +30,7 @@ namespace prepackager
                 // subdirectory. Text after a second bar is ignored.
                 String[] files = aFile.Split('|');
                 fullName = files[0];
-                String[] names = fullName.Split('\\');
+                String[] names = fullName.Split(Path.DirectorySeparatorChar);
                 fileName = names[names.Length - 1];
                 subdir = "";
 
@@ -94,17 +94,17 @@ namespace prepackager
             {
                 String[] files = aFile.Split('|');
                 this.fullName = files[0];
-                String[] names = fullName.Split('\\');
+                String[] names = fullName.Split(Path.DirectorySeparatorChar);
                 fileName = names[names.Length - 1];
                 // Only the file name from the candidate survives here. Any relative path in the
                 // candidate is replaced by the package location.
-                this.fullName = _packagePath + "\\" + _variant + "\\" + _app + "\\";
+                this.fullName = _packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar;
 
                 // subdir stays null when none is given, never "". UpdateNoOldFiles depends on that
                 // null to choose the single-file branch.
                 if ((subdir != null) && (!subdir.Equals("")))
                 {
-                    fullName += subdir + "\\" + fileName;
+                    fullName += subdir + Path.DirectorySeparatorChar + fileName;
                     this.subdir = subdir;
                 }
                 else
@@ -149,9 +149,9 @@ namespace prepackager
                 if (oldDirMissing)
                 {
                     if (cf.Length > 1)
-                        Directory.CreateDirectory(_packagePath + "\\" + _variant + "\\" + _app + "\\" + subdir);	// package\variant\app\subdir
+                        Directory.CreateDirectory(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + subdir);	// package\variant\app\subdir
                     else
-                        Directory.CreateDirectory(_packagePath + "\\" + _variant + "\\" + _app);	// package\variant\app
+                        Directory.CreateDirectory(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app);	// package\variant\app
                 }
                 // The whole candidate, including any "|subdir", is passed on. oldFileInfo splits
                 // it again for the file name, and the subdir comes separately.
@@ -182,7 +182,7 @@ namespace prepackager
         //
         static bool PackageDirMissing(String variant)
         {
-            String dir = _packagePath + "\\" + variant;
+            String dir = _packagePath + Path.DirectorySeparatorChar + variant;
             if (Directory.Exists(dir))
                 return false;
 
@@ -196,11 +196,11 @@ namespace prepackager
         //
         static void CreateIniFile(String[] filesToUpdate, String variant, String appName, List<String> filesToDelete)
         {
-            // Deleted paths look like package\variant\app\res\x.png. Splitting on appName + "\"
+            // Deleted paths look like package\variant\app\res\x.png. Splitting on appName + separator
             // leaves element [1] as the path inside the app, here "res\x.png". The "" separator
             // has no effect.
-            string[] limiter = new string[] { "", appName + "\\" };
-            String fileName = _tempPath + "\\" + _iniFile;
+            string[] limiter = new string[] { "", appName + Path.DirectorySeparatorChar };
+            String fileName = _tempPath + Path.DirectorySeparatorChar + _iniFile;
             StreamWriter sw = new StreamWriter(fileName);
             sw.WriteLine("[UserData]");
             sw.Write(Environment.NewLine);
@@ -241,7 +241,7 @@ namespace prepackager
                     String file = filesToDelete[i];
                     // Only files under this variant and app are written. Files elsewhere in the
                     // variant directory are still deleted in CleanUp, but they are not listed.
-                    if (file.StartsWith("package\\" + _variant + "\\" + _app + "\\"))
+                    if (file.StartsWith("package" + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar))
                     {
                         String[] justFilePath = file.Split(limiter, StringSplitOptions.RemoveEmptyEntries);
                         file = justFilePath[1].Replace('\\', '/');
@@ -273,7 +273,7 @@ namespace prepackager
         /// </summary>
         static List<String> FilesToDelete(String oldFilePath, String buildType, List<filePair> theFilePairs)
         {
-            oldFilePath = _packagePath + "\\" + buildType + "\\";
+            oldFilePath = _packagePath + Path.DirectorySeparatorChar + buildType + Path.DirectorySeparatorChar;
 
             // path to the old files
             List<String> filesToDelete = new List<string>(); // list of files to delete
@@ -317,10 +317,10 @@ namespace prepackager
                 {
                     try
                     {
-                        File.Copy(pair.candidateFile.fullName, _tempPath + "\\" + pair.oldFile.fileName, true);
+                        File.Copy(pair.candidateFile.fullName, _tempPath + Path.DirectorySeparatorChar + pair.oldFile.fileName, true);
                         // The attributes are reset to Normal so that a read-only source does not
                         // block later overwrites or the temp cleanup.
-                        File.SetAttributes(_tempPath + "\\" + pair.oldFile.fileName, FileAttributes.Normal);
+                        File.SetAttributes(_tempPath + Path.DirectorySeparatorChar + pair.oldFile.fileName, FileAttributes.Normal);
                     }
                     catch (Exception e)
                     {
@@ -342,17 +342,17 @@ namespace prepackager
                 }
                 else
                 {
-                    String dir = _tempPath + "\\" + pair.oldFile.subdir;
+                    String dir = _tempPath + Path.DirectorySeparatorChar + pair.oldFile.subdir;
                     if (!Directory.Exists(dir))
                         Directory.CreateDirectory(dir);
 
-                    if (!Directory.Exists(_packagePath + "\\" + _variant + "\\" + _app + "\\" + pair.oldFile.subdir))
-                        Directory.CreateDirectory(_packagePath + "\\" + _variant + "\\" + _app + "\\" + pair.oldFile.subdir);
+                    if (!Directory.Exists(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + pair.oldFile.subdir))
+                        Directory.CreateDirectory(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + pair.oldFile.subdir);
 
                     try
                     {
-                        File.Copy(pair.candidateFile.fullName, _tempPath + "\\" + pair.oldFile.subdir + "\\" + pair.oldFile.fileName, true);
-                        File.SetAttributes(_tempPath + "\\" + pair.oldFile.subdir + "\\" + pair.oldFile.fileName, FileAttributes.Normal);
+                        File.Copy(pair.candidateFile.fullName, _tempPath + Path.DirectorySeparatorChar + pair.oldFile.subdir + Path.DirectorySeparatorChar + pair.oldFile.fileName, true);
+                        File.SetAttributes(_tempPath + Path.DirectorySeparatorChar + pair.oldFile.subdir + Path.DirectorySeparatorChar + pair.oldFile.fileName, FileAttributes.Normal);
                     }
                     catch (Exception e)
                     {
@@ -362,8 +362,8 @@ namespace prepackager
 
                     try
                     {
-                        File.Copy(pair.candidateFile.fullName, _packagePath + "\\" + _variant + "\\" + _app + "\\" + pair.oldFile.subdir + "\\" + pair.oldFile.fileName, true);
-                        File.SetAttributes(_packagePath + "\\" + _variant + "\\" + _app + "\\" + pair.oldFile.subdir + "\\" + pair.oldFile.fileName, FileAttributes.Normal);
+                        File.Copy(pair.candidateFile.fullName, _packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + pair.oldFile.subdir + Path.DirectorySeparatorChar + pair.oldFile.fileName, true);
+                        File.SetAttributes(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + pair.oldFile.subdir + Path.DirectorySeparatorChar + pair.oldFile.fileName, FileAttributes.Normal);
                     }
                     catch (Exception e)
                     {
@@ -409,8 +409,8 @@ namespace prepackager
                     {
                         try
                         {
-                            File.Copy(pair.candidateFile.fullName, _tempPath + "\\" + pair.oldFile.fileName, true);
-                            File.SetAttributes(_tempPath + "\\" + pair.oldFile.fileName, FileAttributes.Normal);
+                            File.Copy(pair.candidateFile.fullName, _tempPath + Path.DirectorySeparatorChar + pair.oldFile.fileName, true);
+                            File.SetAttributes(_tempPath + Path.DirectorySeparatorChar + pair.oldFile.fileName, FileAttributes.Normal);
 
                             File.Copy(pair.candidateFile.fullName, pair.oldFile.fullName, true);
                             File.SetAttributes(pair.oldFile.fullName, FileAttributes.Normal);
@@ -430,17 +430,17 @@ namespace prepackager
                     }
                     else // candidate has '|' subdirectory in variant dir
                     {
-                        String dir = _tempPath + "\\" + pair.oldFile.subdir;
+                        String dir = _tempPath + Path.DirectorySeparatorChar + pair.oldFile.subdir;
                         if (!Directory.Exists(dir))
                             Directory.CreateDirectory(dir);
 
-                        if (!Directory.Exists(_packagePath + "\\" + _variant + "\\" + _app + "\\" + pair.oldFile.subdir))
-                            Directory.CreateDirectory(_packagePath + "\\" + _variant + "\\" + _app + "\\" + pair.oldFile.subdir);
+                        if (!Directory.Exists(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + pair.oldFile.subdir))
+                            Directory.CreateDirectory(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar + pair.oldFile.subdir);
 
                         try
                         {
-                            File.Copy(pair.candidateFile.fullName, _tempPath + "\\" + pair.oldFile.subdir + "\\" + pair.oldFile.fileName, true);
-                            File.SetAttributes(_tempPath + "\\" + pair.oldFile.subdir + "\\" + pair.oldFile.fileName, FileAttributes.Normal);
+                            File.Copy(pair.candidateFile.fullName, _tempPath + Path.DirectorySeparatorChar + pair.oldFile.subdir + Path.DirectorySeparatorChar + pair.oldFile.fileName, true);
+                            File.SetAttributes(_tempPath + Path.DirectorySeparatorChar + pair.oldFile.subdir + Path.DirectorySeparatorChar + pair.oldFile.fileName, FileAttributes.Normal);
 
                             File.Copy(pair.candidateFile.fullName, pair.oldFile.fullName, true);
                             File.SetAttributes(pair.oldFile.fullName, FileAttributes.Normal);
@@ -485,7 +485,7 @@ namespace prepackager
 
             Process bmpPacker = new Process();
             bmpPacker.StartInfo.FileName = "bmppackager.exe";
-            bmpPacker.StartInfo.Arguments = "temp -f \"" + _outputPath + "\\" + _app + "_" + _variant + ".brewmp\"";
+            bmpPacker.StartInfo.Arguments = "temp -f \"" + _outputPath + Path.DirectorySeparatorChar + _app + "_" + _variant + ".brewmp\"";
             bmpPacker.StartInfo.RedirectStandardInput = true;
             bmpPacker.StartInfo.RedirectStandardOutput = true;
             bmpPacker.StartInfo.RedirectStandardError = true;
@@ -505,8 +505,6 @@ namespace prepackager
             }
             catch (Exception e)
             {
-                StreamReader sErr = bmpPacker.StandardError;
-                str = sErr.ReadToEnd();
                 str += e.Message;
                 Console.Write(str);
             }
@@ -555,8 +553,8 @@ namespace prepackager
                 Directory.CreateDirectory(_tempPath);
 
             //- create target variant directory if it doesn't exist
-            if (!Directory.Exists(_packagePath + "\\" + _variant + "\\" + _app))
-                Directory.CreateDirectory(_packagePath + "\\" + _variant + "\\" + _app);
+            if (!Directory.Exists(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app))
+                Directory.CreateDirectory(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app);
 
             // The count of pairs, not raw entries, is what UpdateChangedFiles compares against to
             // tell a partial change from a full one.
@@ -588,7 +586,7 @@ namespace prepackager
                             {
                                 try
                                 {
-                                    File.Copy(pair.candidateFile.fullName, _tempPath + "\\" + pair.candidateFile.fileName, true);
+                                    File.Copy(pair.candidateFile.fullName, _tempPath + Path.DirectorySeparatorChar + pair.candidateFile.fileName, true);
                                 }
                                 catch (Exception)
                                 {
