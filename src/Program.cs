@@ -239,8 +239,7 @@ namespace prepackager
                 for (int i = 0; i < filesToDelete.Count(); i++)
                 {
                     String file = filesToDelete[i];
-                    // Only files under this variant and app are written. Files elsewhere in the
-                    // variant directory are still deleted in CleanUp, but they are not listed.
+                    // Only files under this variant and app are written.
                     if (file.StartsWith("package" + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar))
                     {
                         String[] justFilePath = file.Split(limiter, StringSplitOptions.RemoveEmptyEntries);
@@ -267,13 +266,13 @@ namespace prepackager
         }
 
         /// <summary>
-        /// Returns every file under package\variant, at any depth, that matches no pair's stored
+        /// Returns every file under package\variant\app, at any depth, that matches no pair's stored
         /// path. These are files that were dropped from the list since the last run. The
-        /// oldFilePath argument is overwritten, and buildType is the variant.
+        /// oldFilePath argument is the app, and buildType is the variant.
         /// </summary>
         static List<String> FilesToDelete(String oldFilePath, String buildType, List<filePair> theFilePairs)
         {
-            oldFilePath = _packagePath + Path.DirectorySeparatorChar + buildType + Path.DirectorySeparatorChar;
+            oldFilePath = _packagePath + Path.DirectorySeparatorChar + buildType + Path.DirectorySeparatorChar + oldFilePath + Path.DirectorySeparatorChar;
 
             // path to the old files
             List<String> filesToDelete = new List<string>(); // list of files to delete
@@ -492,16 +491,20 @@ namespace prepackager
             bmpPacker.StartInfo.UseShellExecute = false;
             bmpPacker.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             String str = "";
+            bmpPacker.ErrorDataReceived += (sender, line) => { if (line.Data != null) Console.Error.WriteLine(line.Data); };
 
             try
             {
                 bmpPacker.Start();
+                bmpPacker.StandardInput.Close();
+                bmpPacker.BeginErrorReadLine();
 
                 StreamReader sOut = bmpPacker.StandardOutput;
                 // All of the packager's output is read before continuing, and it is echoed to
-                // stderr.
+                // stderr, as its error lines are while they come.
                 str = sOut.ReadToEnd();
                 Console.Error.Write(str);
+                bmpPacker.WaitForExit();
             }
             catch (Exception e)
             {
