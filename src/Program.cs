@@ -842,14 +842,14 @@ namespace prepackager
         /// Passes when a listed .mif has the app's name, ignoring case and any directory. For
         /// example, "res\MyApp.mif" matches app "myapp".
         /// </summary>
-        static bool VerifyMifNameMatchesApp(String fileList, String _app)
+        static bool VerifyMifNameMatchesApp(String fileList, String appName)
         {
             String[] files = fileList.Split(';');
             bool result = false;
             foreach (String item in files)
             {
                 String[] parse = item.Split('|');
-                if (parse[0].EndsWith(".mif") && _app.ToLower() == Path.GetFileNameWithoutExtension(parse[0]).ToLower())
+                if (parse[0].EndsWith(".mif") && appName.ToLower() == Path.GetFileNameWithoutExtension(parse[0]).ToLower())
                 {
                     result = true;
                     break;
