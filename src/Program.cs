@@ -240,7 +240,7 @@ namespace prepackager
                 {
                     String file = filesToDelete[i];
                     // Only files under this variant and app are written.
-                    if (file.StartsWith("package" + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar))
+                    if (file.StartsWith(_packagePath + Path.DirectorySeparatorChar + _variant + Path.DirectorySeparatorChar + _app + Path.DirectorySeparatorChar))
                     {
                         String[] justFilePath = file.Split(limiter, StringSplitOptions.RemoveEmptyEntries);
                         file = justFilePath[1].Replace('\\', '/');
@@ -484,7 +484,7 @@ namespace prepackager
 
             Process bmpPacker = new Process();
             bmpPacker.StartInfo.FileName = "bmppackager.exe";
-            bmpPacker.StartInfo.Arguments = "temp -f \"" + _outputPath + Path.DirectorySeparatorChar + _app + "_" + _variant + ".brewmp\"";
+            bmpPacker.StartInfo.Arguments = _tempPath + " -f \"" + _outputPath + Path.DirectorySeparatorChar + _app + "_" + _variant + ".brewmp\"";
             bmpPacker.StartInfo.RedirectStandardInput = true;
             bmpPacker.StartInfo.RedirectStandardOutput = true;
             bmpPacker.StartInfo.RedirectStandardError = true;
